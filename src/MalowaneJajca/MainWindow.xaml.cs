@@ -592,6 +592,17 @@ namespace MalowaneJajca
             await CheckForObjectUpdatesAsync();
         }
 
+        private async void StartObjectUpdateChecks(object sender, RoutedEventArgs e)
+        {
+            // The catalog is checked once an hour, and once right away so the Update button can
+            // show soon after start.
+            objectUpdateTimer = new DispatcherTimer();
+            objectUpdateTimer.Interval = TimeSpan.FromHours(1);
+            objectUpdateTimer.Tick += async (s, args) => await CheckForObjectUpdatesAsync();
+            objectUpdateTimer.Start();
+            await CheckForObjectUpdatesAsync();
+        }
+
         private async Task CheckForObjectUpdatesAsync()
         {
             // This guard prevents overlapping checks from the button and from the timer started on
