@@ -240,9 +240,18 @@ namespace MalowaneJajca
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                profiles = new Dictionary<string, ViewerProfile>();
+                // Profiles read before a failed write stay loaded. An unreadable profiles.json is
+                // copied aside first, so the defaults saved later do not destroy it.
+                string message = "Błąd pliku konfiguracji: " + ex.Message;
+                if (File.Exists(profilesPath))
+                {
+                    string copyPath = profilesPath + "." + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ".bak";
+                    File.Copy(profilesPath, copyPath);
+                    message += "\nKopia pliku: " + copyPath;
+                }
+                MessageBox.Show(message, "Konfiguracja");
             }
             if (profiles.Count == 0)
             {
@@ -1578,13 +1587,14 @@ namespace MalowaneJajca
             try
             {
                 var options = new JsonSerializerOptions { WriteIndented = true };
-                // Write failures are ignored. The points stay in memory and are written again on
-                // the next change.
+                // A write failure is shown in the status bar. The points stay in memory and are
+                // written again on the next change.
                 File.WriteAllText(pointsFile, JsonSerializer.Serialize(data, options));
                 Console.WriteLine($"Zapisano {worldPoints.Count} punktów");
             }
-            catch
+            catch (Exception ex)
             {
+                StatusText.Text = "Błąd zapisu punktów: " + ex.Message;
             }
         }
 
@@ -1640,7 +1650,11 @@ namespace MalowaneJajca
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Nie można wczytać punktów: " + ex.Message, "Punkty");
+                // The unreadable file is copied aside first, so the empty set that SavePoints
+                // writes after the next change does not destroy the stored points.
+                string copyPath = pointsFile + "." + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ".bak";
+                File.Copy(pointsFile, copyPath);
+                MessageBox.Show("Nie można wczytać punktów: " + ex.Message + "\nKopia pliku: " + copyPath, "Punkty");
                 worldPoints = new Dictionary<string, PointData>();
             }
             // The spatial index is rebuilt from whatever was loaded, including an empty set after
