@@ -40,7 +40,6 @@ namespace MalowaneJajca
 
         private const string DefaultMapFile = "map_base.jpg";
         private const string DefaultProfileName = "Domyślny";
-        private const string DefaultMtaDirectory = "C:\\Program Files (x86)\\MTA San Andreas 1.6";
         private const int PointsFormatVersion = 4;
 
         private BitmapImage image;
@@ -60,8 +59,8 @@ namespace MalowaneJajca
         private HwndSource hwndSource;
         private string loadedMapFile = DefaultMapFile;
         private readonly string pointsFile;
-        private string logPath = DefaultMtaDirectory + "\\MTA\\logs\\clientscript.log";
-        private string consoleLog = DefaultMtaDirectory + "\\MTA\\logs\\console.log";
+        private string logPath = MtaPaths.DefaultDirectory + "\\MTA\\logs\\clientscript.log";
+        private string consoleLog = MtaPaths.DefaultDirectory + "\\MTA\\logs\\console.log";
         private readonly IncrementalLogReader clientReader = new IncrementalLogReader(false);
         private readonly IncrementalLogReader consoleReader = new IncrementalLogReader(true);
         private bool expectingPlayerCoordinates;
@@ -522,7 +521,7 @@ namespace MalowaneJajca
             }
             catch
             {
-                directory = DefaultMtaDirectory;
+                directory = MtaPaths.DefaultDirectory;
             }
             MtaDirectoryBox.Text = directory;
             string logsDirectory = MtaPaths.LogsDirectory(directory);
@@ -1622,7 +1621,7 @@ namespace MalowaneJajca
                     {
                         if (string.IsNullOrWhiteSpace(point.ObjectTypeId))
                         {
-                            point.ObjectTypeId = "legacy-default";
+                            point.ObjectTypeId = ObjectRule.LegacyId;
                         }
                         // Files older than PointsFormatVersion store Marked with the opposite
                         // meaning, so it is flipped on load. The SavePoints below rewrites the

@@ -24,7 +24,7 @@ public class PointData
     public double Z { get; set; }
     public bool Deleted { get; set; }
     public bool Marked { get; set; }
-    public string ObjectTypeId { get; set; } = "legacy-default";
+    public string ObjectTypeId { get; set; } = ObjectRule.LegacyId;
 }
 
 public class OldSaveData
@@ -49,7 +49,7 @@ public Dictionary<string,string> AppliedCatalogUpdates { get; set; } = new();
     public string ObjectColor   { get; set; } = "#FFFF4040";
     public string MarkedColor   { get; set; } = "#FFFFD84D";
     public string MapFile       { get; set; } = "map_base.jpg";
-    public string MtaDirectory  { get; set; } = @"C:\Program Files (x86)\MTA San Andreas 1.6";
+    public string MtaDirectory  { get; set; } = MtaPaths.DefaultDirectory;
     public HotkeySettings Hotkeys { get; set; } = new();
 }
 /// <summary>
