@@ -26,16 +26,16 @@ namespace MalowaneJajca
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// These IDs link RegisterHotKey, UnregisterHotKeys and the switch in HwndHook. The names
-        /// reflect default keys, but the actual keys come from currentHotkeys.
+        /// These IDs link RegisterHotKey, UnregisterHotKeys and the switch in HwndHook. Each is
+        /// named after its action; the keys come from currentHotkeys.
         /// </summary>
         private const int WM_HOTKEY = 0x0312;
-        private const int HOTKEY_F11 = 9000;
-        private const int HOTKEY_F2 = 9001;
-        private const int HOTKEY_F3 = 9002;
-        private const int HOTKEY_F6 = 9003;
-        private const int HOTKEY_F7 = 9004;
-        private const int HOTKEY_F9 = 9005;
+        private const int HOTKEY_FULLSCREEN = 9000;
+        private const int HOTKEY_SIZE = 9001;
+        private const int HOTKEY_OPACITY = 9002;
+        private const int HOTKEY_ZOOM_OUT = 9003;
+        private const int HOTKEY_ZOOM_IN = 9004;
+        private const int HOTKEY_DELETE_NEAREST = 9005;
         private const uint MOD_NOREPEAT = 0x4000;
 
         private const string DefaultMapFile = "map_base.jpg";
@@ -906,12 +906,12 @@ namespace MalowaneJajca
             {
                 return;
             }
-            UnregisterHotKey(hwndSource.Handle, HOTKEY_F11);
-            UnregisterHotKey(hwndSource.Handle, HOTKEY_F2);
-            UnregisterHotKey(hwndSource.Handle, HOTKEY_F3);
-            UnregisterHotKey(hwndSource.Handle, HOTKEY_F6);
-            UnregisterHotKey(hwndSource.Handle, HOTKEY_F7);
-            UnregisterHotKey(hwndSource.Handle, HOTKEY_F9);
+            UnregisterHotKey(hwndSource.Handle, HOTKEY_FULLSCREEN);
+            UnregisterHotKey(hwndSource.Handle, HOTKEY_SIZE);
+            UnregisterHotKey(hwndSource.Handle, HOTKEY_OPACITY);
+            UnregisterHotKey(hwndSource.Handle, HOTKEY_ZOOM_OUT);
+            UnregisterHotKey(hwndSource.Handle, HOTKEY_ZOOM_IN);
+            UnregisterHotKey(hwndSource.Handle, HOTKEY_DELETE_NEAREST);
         }
 
         private IntPtr HwndHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
@@ -922,27 +922,27 @@ namespace MalowaneJajca
             {
                 switch (wParam.ToInt32())
                 {
-                    case HOTKEY_F11:
+                    case HOTKEY_FULLSCREEN:
                         ToggleFullscreen();
                         handled = true;
                         break;
-                    case HOTKEY_F2:
+                    case HOTKEY_SIZE:
                         ToggleSize();
                         handled = true;
                         break;
-                    case HOTKEY_F3:
+                    case HOTKEY_OPACITY:
                         ToggleAlpha();
                         handled = true;
                         break;
-                    case HOTKEY_F6:
+                    case HOTKEY_ZOOM_OUT:
                         ZoomOut();
                         handled = true;
                         break;
-                    case HOTKEY_F7:
+                    case HOTKEY_ZOOM_IN:
                         ZoomIn();
                         handled = true;
                         break;
-                    case HOTKEY_F9:
+                    case HOTKEY_DELETE_NEAREST:
                         DeleteNearestPoint();
                         handled = true;
                         break;
