@@ -59,7 +59,7 @@ namespace MalowaneJajca
         private HwndSource hwndSource;
         private string loadedMapFile = DefaultMapFile;
         private readonly string pointsFile;
-        private string logPath = MtaPaths.DefaultDirectory + "\\MTA\\logs\\clientscript.log";
+        private string clientLog = MtaPaths.DefaultDirectory + "\\MTA\\logs\\clientscript.log";
         private string consoleLog = MtaPaths.DefaultDirectory + "\\MTA\\logs\\console.log";
         private readonly IncrementalLogReader clientReader = new IncrementalLogReader(false);
         private readonly IncrementalLogReader consoleReader = new IncrementalLogReader(true);
@@ -67,7 +67,7 @@ namespace MalowaneJajca
         private ObservableCollection<ObjectRule> draftObjectRules = new ObservableCollection<ObjectRule>();
         private List<CompiledObjectRule> objectRules = new List<CompiledObjectRule>();
         private Dictionary<string, CompiledObjectRule> objectRuleMap = new Dictionary<string, CompiledObjectRule>();
-        private readonly HashSet<string> timedOutRules = new HashSet<string>();
+        private readonly HashSet<string> timedOutUnmarkRules = new HashSet<string>();
         private readonly HashSet<string> timedOutDetectionRules = new HashSet<string>();
         private DispatcherTimer checkTimer;
         private bool isPanning;
@@ -150,13 +150,13 @@ namespace MalowaneJajca
                 LoadPoints();
                 SetupEvents();
 
-                if (File.Exists(logPath))
+                if (File.Exists(clientLog))
                 {
-                    Console.WriteLine("✓ Znaleziony clientscript.log: " + logPath);
+                    Console.WriteLine("✓ Znaleziony clientscript.log: " + clientLog);
                 }
                 else
                 {
-                    Console.WriteLine("❌ Brak clientscript.log: " + logPath);
+                    Console.WriteLine("❌ Brak clientscript.log: " + clientLog);
                 }
                 if (File.Exists(consoleLog))
                 {
@@ -285,7 +285,7 @@ namespace MalowaneJajca
         {
             List<ObjectRule> rules = profile.GetObjectRules();
             objectRules = ObjectRuleEngine.Compile(rules);
-            timedOutRules.Clear();
+            timedOutUnmarkRules.Clear();
             timedOutDetectionRules.Clear();
             objectRuleMap = objectRules.ToDictionary(rule => rule.Definition.Id);
             // The editor works on copies, so edits stay drafts until saved. The compiled rules
@@ -472,7 +472,7 @@ namespace MalowaneJajca
             {
                 ViewerProfile profile = JsonSerializer.Deserialize<ViewerProfile>(File.ReadAllText(dialog.FileName))
                     ?? throw new InvalidDataException("Plik jest pusty.");
-                ReadProfileFrom(profile);
+                ValidateProfile(profile);
                 profiles[activeProfile] = profile;
                 PersistProfiles();
                 ApplyProfile(profile);
@@ -506,7 +506,7 @@ namespace MalowaneJajca
             }
         }
 
-        private void ReadProfileFrom(ViewerProfile profile)
+        private void ValidateProfile(ViewerProfile profile)
         {
             ObjectRuleEngine.Compile(profile.GetObjectRules());
             MtaPaths.Normalize(profile.MtaDirectory);
@@ -529,7 +529,7 @@ namespace MalowaneJajca
             string newConsoleLog = System.IO.Path.Combine(logsDirectory, "console.log");
             // Paths are compared ignoring case. A reader is reset only when its log path really
             // changes, so re-saving the same folder keeps the read position.
-            if (!string.Equals(newClientLog, logPath, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(newClientLog, clientLog, StringComparison.OrdinalIgnoreCase))
             {
                 clientReader.Reset();
             }
@@ -542,7 +542,7 @@ namespace MalowaneJajca
                 playerZ = null;
                 lastPlayerPos = null;
             }
-            logPath = newClientLog;
+            clientLog = newClientLog;
             consoleLog = newConsoleLog;
             MtaLogHint.Text = "Logi: " + logsDirectory + (Directory.Exists(logsDirectory) ? "" : " (folder jeszcze nie istnieje)");
         }
@@ -1247,7 +1247,7 @@ namespace MalowaneJajca
             try
             {
                 bool added = false;
-                foreach (string line in clientReader.ReadLines(logPath))
+                foreach (string line in clientReader.ReadLines(clientLog))
                 {
                     if (string.IsNullOrWhiteSpace(line))
                     {
@@ -1366,7 +1366,7 @@ namespace MalowaneJajca
                     {
                         // Console-rule timeouts are tracked separately from detection timeouts, so
                         // one slow regex disables only its own kind of matching.
-                        if (timedOutRules.Contains(rule.Definition.Id))
+                        if (timedOutUnmarkRules.Contains(rule.Definition.Id))
                         {
                             continue;
                         }
@@ -1379,7 +1379,7 @@ namespace MalowaneJajca
                         }
                         catch (RegexMatchTimeoutException)
                         {
-                            timedOutRules.Add(rule.Definition.Id);
+                            timedOutUnmarkRules.Add(rule.Definition.Id);
                             StatusText.Text = rule.Definition.Name + ": regex działa zbyt długo. Popraw regułę i zapisz profil.";
                         }
                     }
