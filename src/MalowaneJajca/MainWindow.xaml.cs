@@ -246,9 +246,7 @@ namespace MalowaneJajca
                 string message = "Błąd pliku konfiguracji: " + ex.Message;
                 if (File.Exists(profilesPath))
                 {
-                    string copyPath = profilesPath + "." + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ".bak";
-                    File.Copy(profilesPath, copyPath);
-                    message += "\nKopia pliku: " + copyPath;
+                    message += "\nKopia pliku: " + CopyAside(profilesPath);
                 }
                 MessageBox.Show(message, "Konfiguracja");
             }
@@ -259,6 +257,14 @@ namespace MalowaneJajca
             // Falls back to the first stored profile when the default name is not among the loaded
             // ones.
             activeProfile = profiles.ContainsKey(activeProfile) ? activeProfile : profiles.Keys.First();
+        }
+
+        private static string CopyAside(string path)
+        {
+            // Keeps an unreadable file under a timestamped name and returns that name.
+            string copyPath = path + "." + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ".bak";
+            File.Copy(path, copyPath);
+            return copyPath;
         }
 
         private void PersistProfiles()
@@ -1651,9 +1657,7 @@ namespace MalowaneJajca
             {
                 // The unreadable file is copied aside first, so the empty set that SavePoints
                 // writes after the next change does not destroy the stored points.
-                string copyPath = pointsFile + "." + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ".bak";
-                File.Copy(pointsFile, copyPath);
-                MessageBox.Show("Nie można wczytać punktów: " + ex.Message + "\nKopia pliku: " + copyPath, "Punkty");
+                MessageBox.Show("Nie można wczytać punktów: " + ex.Message + "\nKopia pliku: " + CopyAside(pointsFile), "Punkty");
                 worldPoints = new Dictionary<string, PointData>();
             }
             // The spatial index is rebuilt from whatever was loaded, including an empty set after
